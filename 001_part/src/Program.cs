@@ -158,7 +158,7 @@ static class Program
         // longer lists IFC Merge after uninstall. A conservative removal:
         // the .ifc default value is deleted only where it still points at
         // this ProgID, and in OpenWithProgids only where this ProgID lives.
-        Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\LGSConverter.IFCMerge.IFC", false);
+        Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\PrivaTo.IFCMerge.IFC", false);
         using (RegistryKey ifc = Registry.CurrentUser.OpenSubKey(@"Software\Classes\.ifc", true))
         {
             if (ifc != null)
@@ -166,10 +166,10 @@ static class Program
                 string cur = Convert.ToString(ifc.GetValue(""));
                 // The default value is cleared only while it still names this ProgID, leaving any
                 // other application's claim on .ifc untouched.
-                if (string.Equals(cur, "LGSConverter.IFCMerge.IFC", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(cur, "PrivaTo.IFCMerge.IFC", StringComparison.OrdinalIgnoreCase))
                     ifc.DeleteValue("", false);
                 using (RegistryKey owp = ifc.OpenSubKey("OpenWithProgids", true))
-                    if (owp != null) owp.DeleteValue("LGSConverter.IFCMerge.IFC", false);
+                    if (owp != null) owp.DeleteValue("PrivaTo.IFCMerge.IFC", false);
             }
         }
         // File.Delete does not throw when the shortcut is already gone.

@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Runtime.Serialization;
+using System.Threading;
+using Xunit;
+
+namespace IFCMerge.Tests
+{
+    public class ViewerTests
+    {
+        readonly string folder = Fixtures.NewFolder();
+
+        static int Get(string url)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            try { using (var response = (HttpWebResponse)request.GetResponse()) return (int)response.StatusCode; }
+            catch (WebException ex) when (ex.Response is HttpWebResponse) { return (int)((HttpWebResponse)ex.Response).StatusCode; }
+        }
+
+        [Fact]
+        public void ViewerServerServesModelsOnlyWithTheKeyAndRefusesChangedFilesAndPathsOutsideTheViewer()
+        {
+            string viewer = Directory.CreateDirectory(Path.Combine(folder, "viewer")).FullName;
+            File.WriteAllText(Path.Combine(viewer, "index.html"), "<!doctype html>");
+            File.WriteAllText(Path.Combine(folder, "secret.txt"), "not for the page");
+            string model = Fixtures.WriteWall(folder, "A.ifc", 'A', 0);
+            // The identity as MainForm takes it when it loads the federation.
+            var form = (MainForm)FormatterServices.GetUninitializedObject(typeof(MainForm));
+            var identity = (string)typeof(MainForm).GetMethod("ViewerSourceIdentity", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, new object[] { model, CancellationToken.None, false });
+            using (var server = new LocalViewerServer(viewer))
+            {
+                server.Start();
+                server.SetModel(model, identity);
+                server.SetSources(new[] { model }, new[] { identity });
+                string key = "?k=" + server.AccessToken;
+                Assert.Equal(200, Get(server.BaseUrl));
+                Assert.Equal(403, Get(server.BaseUrl + "source0.ifc"));
+                Assert.Equal(403, Get(server.BaseUrl + "model.ifc?k=wrong"));
+                Assert.Equal(200, Get(server.BaseUrl + "source0.ifc" + key));
+                Assert.Equal(200, Get(server.BaseUrl + "model.ifc" + key));
+                Assert.Equal(404, Get(server.BaseUrl + "source1.ifc" + key));
+                Assert.Contains(Get(server.BaseUrl + "..%2fsecret.txt"), new[] { 403, 404 });
+                Assert.Contains(Get(server.BaseUrl + "%2e%2e/secret.txt"), new[] { 403, 404 });
+                File.AppendAllText(model, "/* edited after review */\n");
+                Assert.Equal(409, Get(server.BaseUrl + "source0.ifc" + key));
+                Assert.Equal(409, Get(server.BaseUrl + "model.ifc" + key));
+            }
+        }
+
+        [Fact]
+        public void VirtualQaRunPassesWithBothWallsLoadedInTheViewer()
+        {
+            string a = Fixtures.WriteWall(folder, "A.ifc", 'A', 0), b = Fixtures.WriteWall(folder, "B.ifc", 'B', 5000), qa = Path.Combine(folder, "qa");
+            string output;
+            int exit = Fixtures.Run(Path.Combine(Fixtures.AppDir, "IFC Merge.exe"), "/virtualqa \"/qaout=" + qa + "\" \"" + a + "\" \"" + b + "\"", 240000, out output);
+            string report = File.ReadAllText(Path.Combine(qa, "VIRTUAL_QA_REPORT.txt"));
+            Assert.True(exit == 0, report + output);
+            Assert.Contains("STATUS PASS", report);
+            Assert.Contains("PASS\tviewer_sources_loaded\tVIEWER\t2 of 2 sources loaded with geometry", report);
+            Assert.Contains("PASS\tviewer_placement_fields", report);
+            Assert.True(File.Exists(Path.Combine(qa, "screenshots", "final.png")));
+        }
+    }
+}
