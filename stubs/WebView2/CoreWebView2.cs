@@ -68,9 +68,9 @@ namespace Microsoft.Web.WebView2.Core
         {
             profileDir = Path.Combine(Path.GetTempPath(), "ifcmerge-webview2-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(profileDir);
-            string args = "--app=about:blank --window-position=" + r.X + "," + r.Y + " --window-size=" + Math.Max(100, r.Width) + "," + Math.Max(100, r.Height)
+            string args = "--app=data:, --window-position=" + r.X + "," + r.Y + " --window-size=" + Math.Max(100, r.Width) + "," + Math.Max(100, r.Height)
                 + " --remote-debugging-port=0 --user-data-dir=\"" + profileDir + "\" --no-first-run --no-default-browser-check --disable-background-networking"
-                + " --disable-component-update --disable-sync --enable-unsafe-swiftshader" + (Environment.UserName == "root" ? " --no-sandbox" : "");
+                + " --disable-component-update --disable-sync --enable-unsafe-swiftshader" + (Environment.UserName == "root" ? " --no-sandbox --test-type" : "");
             browser = Process.Start(new ProcessStartInfo("chromium", args) { UseShellExecute = false, RedirectStandardError = true });
             var endpoint = new TaskCompletionSource<string>();
             // chromium prints its DevTools address on stderr; the pipe is drained for the browser's whole life.
