@@ -6,6 +6,7 @@ using System.Linq;
 using Microsoft.Win32;
 using Xunit;
 
+// The tests share one temporary HOME (see README), so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace IFCMerge.Tests
