@@ -565,7 +565,7 @@ namespace IFCMerge
             };
             split.MouseLeave+=(a,b)=>split.Cursor=Cursors.Default;
             split.Panel1.Cursor=Cursors.Default; split.Panel2.Cursor=Cursors.Default;
-            var left=split.Panel1; var right=split.Panel2;
+            Control left=split.Panel1, right=split.Panel2;
             var drop=new Panel{Location=new Point(12,12),Size=new Size(left.Width-24,58),Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right,BorderStyle=BorderStyle.FixedSingle,AllowDrop=true}; drop.DragEnter+=OnDragEnter; drop.DragDrop+=OnDragDrop; left.Controls.Add(drop);
             var dragTitle=new Label{Text="DROP IFC FILES HERE",Font=new Font("Segoe UI Semibold",12.5f),ForeColor=Color.FromArgb(36,93,160),AutoSize=true,Location=new Point(15,8)}; drop.Controls.Add(dragTitle);
             var dragText=new Label{Text="Drop IFC files here",ForeColor=Color.FromArgb(90,102,114),AutoSize=true,Location=new Point(14,33)}; drop.Controls.Add(dragText);

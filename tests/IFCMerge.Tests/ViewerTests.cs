@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Runtime.Serialization;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace IFCMerge.Tests
@@ -46,6 +47,26 @@ namespace IFCMerge.Tests
                 Assert.Equal(409, Get(server.BaseUrl + "source0.ifc" + key));
                 Assert.Equal(409, Get(server.BaseUrl + "model.ifc" + key));
             }
+        }
+
+        [Fact]
+        public void LeftPanelControlsTakeThePanelWidthBeforeTheWindowIsShown()
+        {
+            // Mono's SplitterPanel.Width reads 0 until the panel is visible; the list, Browse and MERGE IFC must still be laid out to the panel.
+            int[] widths = null;
+            var thread = new Thread(() =>
+            {
+                using (var form = new MainForm(new string[0], false, null))
+                {
+                    Func<string, Control> field = name => (Control)typeof(MainForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+                    widths = new[] { ((Control)((SplitContainer)field("mainSplit")).Panel1).Width, field("list").Width, field("merge").Width, field("browse").Right };
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            Assert.True(widths[0] >= 285, "panel " + widths[0]);
+            Assert.Equal(new[] { widths[0] - 24, widths[0] - 24, widths[0] - 12 }, new[] { widths[1], widths[2], widths[3] });
         }
 
         [Fact]
