@@ -53,20 +53,32 @@ namespace IFCMerge.Tests
         public void LeftPanelControlsTakeThePanelWidthBeforeTheWindowIsShown()
         {
             // Mono's SplitterPanel.Width reads 0 until the panel is visible; the list, Browse and MERGE IFC must still be laid out to the panel.
-            int[] widths = null;
+            // The form is made in its own AppDomain: Mono keeps one WinForms synchronization context per domain, on its first UI thread.
+            AppDomain domain = AppDomain.CreateDomain("layout", null, AppDomain.CurrentDomain.SetupInformation);
+            int[] widths;
+            try
+            {
+                domain.DoCallBack(MeasureLeftPanel);
+                widths = (int[])domain.GetData("widths");
+            }
+            finally { AppDomain.Unload(domain); }
+            Assert.True(widths[0] >= 285, "panel " + widths[0]);
+            Assert.Equal(new[] { widths[0] - 24, widths[0] - 24, widths[0] - 12 }, new[] { widths[1], widths[2], widths[3] });
+        }
+
+        static void MeasureLeftPanel()
+        {
             var thread = new Thread(() =>
             {
                 using (var form = new MainForm(new string[0], false, null))
                 {
                     Func<string, Control> field = name => (Control)typeof(MainForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
-                    widths = new[] { ((Control)((SplitContainer)field("mainSplit")).Panel1).Width, field("list").Width, field("merge").Width, field("browse").Right };
+                    AppDomain.CurrentDomain.SetData("widths", new[] { ((Control)((SplitContainer)field("mainSplit")).Panel1).Width, field("list").Width, field("merge").Width, field("browse").Right });
                 }
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             thread.Join();
-            Assert.True(widths[0] >= 285, "panel " + widths[0]);
-            Assert.Equal(new[] { widths[0] - 24, widths[0] - 24, widths[0] - 12 }, new[] { widths[1], widths[2], widths[3] });
         }
 
         [Fact]
