@@ -73,7 +73,7 @@ namespace IFCMerge.Tests
                         controls.OfType<Button>().Single(c => c.Text == "Install").PerformClick();
                         return;
                     }
-                    string subtitle = form.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<Label>().First(l => l.Text.StartsWith("Setup")).Text;
+                    string subtitle = controls.OfType<Label>().First(l => l.Text.StartsWith("Setup")).Text;
                     if (subtitle.EndsWith("Complete") || subtitle.EndsWith("failed") || ticks > 600)
                     {
                         page = subtitle + "\n" + string.Join("\n", controls.OfType<TextBox>().Select(t => t.Text));
