@@ -11,6 +11,7 @@ namespace Microsoft.Web.WebView2.WinForms
     public class WebView2 : Control
     {
         Uri source;
+        Form form;
 
         public CoreWebView2 CoreWebView2 { get; private set; }
 
@@ -34,7 +35,28 @@ namespace Microsoft.Web.WebView2.WinForms
         protected override void OnSizeChanged(EventArgs e)
         {
             base.OnSizeChanged(e);
-            if (CoreWebView2 != null && IsHandleCreated) CoreWebView2.SetWindowBounds(RectangleToScreen(ClientRectangle));
+            FollowControl();
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            form = FindForm();
+            if (form != null) form.Move += FormMoved;
+        }
+
+        protected override void OnHandleDestroyed(EventArgs e)
+        {
+            if (form != null) form.Move -= FormMoved;
+            base.OnHandleDestroyed(e);
+        }
+
+        void FormMoved(object sender, EventArgs e) { FollowControl(); }
+
+        // Under Mono the control's screen position is updated after its size, so the window is placed once the layout has finished.
+        void FollowControl()
+        {
+            if (CoreWebView2 != null && IsHandleCreated) BeginInvoke((Action)(() => { if (CoreWebView2 != null && IsHandleCreated) CoreWebView2.SetWindowBounds(RectangleToScreen(ClientRectangle)); }));
         }
 
         protected override void Dispose(bool disposing)
