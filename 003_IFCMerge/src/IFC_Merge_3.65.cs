@@ -45,7 +45,7 @@ namespace IFCMerge {
   // The HTTP listener binds to loopback only.
   internal sealed class LocalViewerServer : IDisposable
   {
-    private readonly string viewerRoot; private readonly HttpListener listener=new HttpListener(); private Thread thread; private volatile bool running;
+    private readonly string viewerRoot; private HttpListener listener=new HttpListener(); private Thread thread; private volatile bool running;
     private readonly string accessToken = Guid.NewGuid().ToString("N");
     public int Port { get; private set; }
     public string AccessToken { get { return accessToken; } }
@@ -118,7 +118,7 @@ namespace IFCMerge {
           Port=candidate; last=null; break;
         }
         catch(Exception ex)
-        { last=ex; try{ if(listener.IsListening) listener.Stop(); }catch{} }
+        { last=ex; try{ if(listener.IsListening) listener.Stop(); listener.Close(); }catch{} listener=new HttpListener(); }
       }
       if(!listener.IsListening) throw new Exception("The local IFC viewer could not bind a secure loopback port.",last);
       running=true;

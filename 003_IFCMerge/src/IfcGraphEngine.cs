@@ -806,8 +806,8 @@ namespace IFCMerge
             int open = t.IndexOf('(');
             int close = t.LastIndexOf(')');
             // Typed values such as IFCLENGTHMEASURE(2.5) are unwrapped to their inner number
-            // before parsing.
-            if (open >= 0 && close > open) t = t.Substring(open + 1, close - open - 1).Trim();
+            // before parsing. A quoted string such as 'NAD83(2011)' is text and is not unwrapped.
+            if (open >= 0 && close > open && t[0] != '\'') t = t.Substring(open + 1, close - open - 1).Trim();
             return double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
         }
 

@@ -878,13 +878,13 @@ namespace IFCMerge
             {
                 currentViewerSources.AddRange(sourcePaths);
                 // Each source's identity is recorded and any placement saved last session under
-                // that identity is applied. A clone is stored, so later edits never alter the
-                // pending entry.
+                // that identity is applied once, then dropped, so a later refresh keeps the live
+                // placement. A clone is stored, so later edits never alter the saved entry.
                 for(int i=0;i<sourcePaths.Count && i<sourceIdentityList.Length;i++)
                 {
                     currentViewerSourceIdentities[sourcePaths[i]]=sourceIdentityList[i];
                     ModelTransform pending;
-                    if(pendingPlacementBySourceId.TryGetValue(sourceIdentityList[i],out pending) && pending!=null) modelTransforms[sourcePaths[i]]=pending.Clone();
+                    if(pendingPlacementBySourceId.TryGetValue(sourceIdentityList[i],out pending) && pending!=null){ modelTransforms[sourcePaths[i]]=pending.Clone(); pendingPlacementBySourceId.Remove(sourceIdentityList[i]); }
                 }
             }
             lastMergedUnits = string.IsNullOrWhiteSpace(units) ? "unknown" : units;
@@ -907,6 +907,8 @@ namespace IFCMerge
         async Task RefreshReviewerFromListAsync()
         {
             CancellationTokenSource refreshCts = new CancellationTokenSource();
+            // The token is taken before the source can be disposed by a newer refresh.
+            CancellationToken refreshToken = refreshCts.Token;
             // Swapping in the new token source cancels any refresh still hashing files, so only
             // the most recent list state is pushed to the viewer.
             CancellationTokenSource previousRefreshCts = Interlocked.Exchange(ref reviewerRefreshCts, refreshCts);
@@ -932,8 +934,8 @@ namespace IFCMerge
                 var first = list.Items.Cast<ListViewItem>().FirstOrDefault();
                 if (first != null && first.SubItems.Count > 3) units = first.SubItems[3].Text;
                 status.Text = "Preparing secure model identities...";
-                string[] sourceIdentities = await Task.Run(() => paths.Select(p => ViewerSourceIdentity(p, refreshCts.Token, true)).ToArray(), refreshCts.Token);
-                refreshCts.Token.ThrowIfCancellationRequested();
+                string[] sourceIdentities = await Task.Run(() => paths.Select(p => ViewerSourceIdentity(p, refreshToken, true)).ToArray(), refreshToken);
+                refreshToken.ThrowIfCancellationRequested();
                 // The generation check catches refreshes that were superseded, including a Clear
                 // that bumped the generation without creating a token source.
                 if(generation!=reviewerRefreshGeneration||IsDisposed||Disposing)return;

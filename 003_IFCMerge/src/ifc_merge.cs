@@ -206,6 +206,9 @@ namespace IFCMerge
                     if (ch == 'n') sb.Append('\n');
                     else if (ch == 'r') sb.Append('\r');
                     else if (ch == 't') sb.Append('\t');
+                    else if (ch == 'b') sb.Append('\b');
+                    else if (ch == 'f') sb.Append('\f');
+                    else if (ch == 'u' && i + 4 < json.Length) { sb.Append((char)Convert.ToInt32(json.Substring(i + 1, 4), 16)); i += 4; }
                     else sb.Append(ch);
                     escape = false;
                     continue;

@@ -35,6 +35,17 @@ namespace IFCMerge.Tests
             IfcGraphEngine.ValidateCompatibility(new List<string> { a, b });
             var ex = Assert.Throws<Exception>(() => IfcGraphEngine.ValidateCompatibility(new List<string> { a, metres }));
             Assert.Equal("Length unit mismatch: Metres.ifc", ex.Message);
+
+            // Georeferenced files match only when their projected CRS names are the same text.
+            Func<string, string, string> geo = (name, crs) =>
+            {
+                string path = Fixtures.WriteWall(folder, name, name[0], 0);
+                File.WriteAllText(path, File.ReadAllText(path).Replace("ENDSEC;\nEND-ISO", "#30=IFCPROJECTEDCRS('" + crs + " / UTM zone 10N',$,$,$,$,$,$);\n#31=IFCMAPCONVERSION(#3,#30,500000.,4000000.,0.,1.,0.,1.);\nENDSEC;\nEND-ISO"));
+                return path;
+            };
+            IfcGraphEngine.ValidateCompatibility(new List<string> { geo("N.ifc", "NAD83(2011)"), geo("M.ifc", "NAD83(2011)") });
+            var mismatch = Assert.Throws<Exception>(() => IfcGraphEngine.ValidateCompatibility(new List<string> { geo("N.ifc", "NAD83(2011)"), geo("W.ifc", "WGS84(2011)") }));
+            Assert.Equal("Georeference mismatch: different CRS/coordinate operations.", mismatch.Message);
         }
 
         [Fact]

@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Runtime.Serialization;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -79,6 +83,65 @@ namespace IFCMerge.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             thread.Join();
+        }
+
+        [Fact]
+        public void ListChangesAfterARestoredSessionKeepTheLivePlacementAndOverlappingRefreshesRaiseNoError()
+        {
+            string a = Fixtures.WriteWall(folder, "A.ifc", 'A', 0), b = Fixtures.WriteWall(folder, "B.ifc", 'B', 5000);
+            // MainForm serves the viewer page from the folder beside the running program.
+            Fixtures.CopyFolder(Path.Combine(Fixtures.AppDir, "viewer"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "viewer"));
+            AppDomain domain = AppDomain.CreateDomain("refresh", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.SetData("files", new[] { a, b });
+                domain.DoCallBack(RefreshAfterRestore);
+                // Restored X, live X after two list changes, whether the first of two overlapping refreshes finished, and the dialogs left open.
+                Assert.Equal("1 2 True 0", (string)domain.GetData("result"));
+            }
+            finally { AppDomain.Unload(domain); }
+        }
+
+        static void RefreshAfterRestore()
+        {
+            string[] files = (string[])AppDomain.CurrentDomain.GetData("files");
+            var thread = new Thread(() =>
+            {
+                var form = new MainForm(files, false, null);
+                const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+                Func<string, object> field = name => typeof(MainForm).GetField(name, flags).GetValue(form);
+                Func<string, object> call = name => typeof(MainForm).GetMethod(name, flags).Invoke(form, null);
+                var transforms = (Dictionary<string, ModelTransform>)field("modelTransforms");
+                var timer = new System.Windows.Forms.Timer { Interval = 500 };
+                timer.Tick += async (s, e) =>
+                {
+                    if (!((Label)field("status")).Text.StartsWith("2 IFCs loaded", StringComparison.Ordinal)) return;
+                    timer.Stop();
+                    // The placement saved last session, loaded as Restore Previous Session does.
+                    string sid = ((Dictionary<string, string>)field("currentViewerSourceIdentities"))[files[1]];
+                    File.WriteAllText((string)typeof(MainForm).GetProperty("SessionPlacementStatePath", flags).GetValue(form), "sid:" + sid + "|1|0|0|0|0|0\n");
+                    call("LoadPlacementSessionState");
+                    await (Task)call("RefreshReviewerFromListAsync");
+                    string restored = transforms[files[1]].X.ToString(CultureInfo.InvariantCulture);
+                    // The user aligns B in the viewer, then changes the list twice; the first refresh is held on the fingerprint cache, as if still hashing.
+                    transforms[files[1]] = new ModelTransform { X = 2 };
+                    object cache = field("sourceFingerprintCacheLock");
+                    Monitor.Enter(cache);
+                    var first = (Task)call("RefreshReviewerFromListAsync");
+                    var second = (Task)call("RefreshReviewerFromListAsync");
+                    Monitor.Exit(cache);
+                    await Task.WhenAny(Task.WhenAll(first, second), Task.Delay(10000));
+                    var dialogs = Application.OpenForms.Cast<Form>().Where(f => f != form).ToList();
+                    AppDomain.CurrentDomain.SetData("result", restored + " " + transforms[files[1]].X.ToString(CultureInfo.InvariantCulture) + " " + first.IsCompleted + " " + dialogs.Count);
+                    foreach (Form dialog in dialogs) dialog.Close();
+                    form.Close();
+                };
+                timer.Start();
+                Application.Run(form);
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            if (!thread.Join(180000)) AppDomain.CurrentDomain.SetData("result", "no result in 3 minutes");
         }
 
         [Fact]
