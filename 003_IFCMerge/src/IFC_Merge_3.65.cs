@@ -3,16 +3,11 @@ using System.Text;
 using System.IO;
 using System.Net;
 using System.Threading;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Forms;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Web.WebView2.Core;
 
 namespace IFCMerge {
   internal sealed class IfcInfo { public string Path, Schema, Units, Geo; public int Entities; }

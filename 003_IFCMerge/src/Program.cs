@@ -1,17 +1,9 @@
 using System;
-using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Security.Cryptography;
-using System.Reflection.Emit;
-using System.Runtime.Versioning;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace IFCMerge
 {
