@@ -902,7 +902,7 @@ namespace IFCMerge
         /// Yields the same references RewriteReferences would rewrite, skipping strings and
         /// comments. Digit runs too long for a long are skipped silently.
         /// </summary>
-        static System.Collections.Generic.IEnumerable<long> EnumerateReferences(string text)
+        static IEnumerable<long> EnumerateReferences(string text)
         {
             if (string.IsNullOrEmpty(text)) yield break;
             bool inString = false;

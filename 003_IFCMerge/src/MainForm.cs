@@ -388,7 +388,7 @@ namespace IFCMerge
                 closeStateInProgress=false;
                 BeginInvoke((MethodInvoker)Close);
             };
-            Shown+=async (s,e)=>{await InitialiseViewer();if(startupFiles!=null){foreach(var f in startupFiles)if(!string.IsNullOrWhiteSpace(f))await AddIfcAsync(f,false);if(startupFiles.Any())await RefreshReviewerFromListAsync();}if(!virtualQaMode){await OfferSessionRestoreAsync(startupFiles);await System.Threading.Tasks.Task.Delay(1200);await UpdateNotifier.CheckAsync(this);}};
+            Shown+=async (s,e)=>{await InitialiseViewer();if(startupFiles!=null){foreach(var f in startupFiles)if(!string.IsNullOrWhiteSpace(f))await AddIfcAsync(f,false);if(startupFiles.Any())await RefreshReviewerFromListAsync();}if(!virtualQaMode){await OfferSessionRestoreAsync(startupFiles);await Task.Delay(1200);await UpdateNotifier.CheckAsync(this);}};
         }
         readonly bool virtualQaMode;
         readonly string virtualQaOutputDir;
