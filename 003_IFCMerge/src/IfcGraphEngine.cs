@@ -1382,19 +1382,19 @@ namespace IFCMerge
             // The angles are in degrees. xx..xz is the image of the X axis and zx..zz the image of
             // the Z axis under the combined rotation.
             EulerAxes(tr.Rx, tr.Ry, tr.Rz, out xx, out xy, out xz, out zx, out zy, out zz);
-            double[] axis = Normalize3(new double[] { xx, xy, xz });
-            double[] refDir = Normalize3(new double[] { zx, zy, zz });
+            double[] xDir = Normalize3(new double[] { xx, xy, xz });
+            double[] zDir = Normalize3(new double[] { zx, zy, zz });
             // Z cross X gives the right-handed Y axis. Reversing the operands would mirror the
             // model instead of rotating it.
-            double[] yDir = Normalize3(Cross3(refDir, axis));
+            double[] yDir = Normalize3(Cross3(zDir, xDir));
             M4 m = M4.Identity();
             // The rotated X axis fills matrix column 0, the derived Y axis column 1 and the
             // rotated Z axis column 2. Translations arrive in metres and are divided into model
             // units: with millimetres (0.001 m/unit), X = 1.0 becomes 1000 and Z = 0.25 becomes
             // 250. The self-test checks exactly these numbers.
-            m.V[0] = axis[0]; m.V[1] = yDir[0]; m.V[2] = refDir[0]; m.V[3] = tr.X / metresPerUnit;
-            m.V[4] = axis[1]; m.V[5] = yDir[1]; m.V[6] = refDir[1]; m.V[7] = tr.Y / metresPerUnit;
-            m.V[8] = axis[2]; m.V[9] = yDir[2]; m.V[10] = refDir[2]; m.V[11] = tr.Z / metresPerUnit;
+            m.V[0] = xDir[0]; m.V[1] = yDir[0]; m.V[2] = zDir[0]; m.V[3] = tr.X / metresPerUnit;
+            m.V[4] = xDir[1]; m.V[5] = yDir[1]; m.V[6] = zDir[1]; m.V[7] = tr.Y / metresPerUnit;
+            m.V[8] = xDir[2]; m.V[9] = yDir[2]; m.V[10] = zDir[2]; m.V[11] = tr.Z / metresPerUnit;
             return m;
         }
 
@@ -1615,10 +1615,10 @@ namespace IFCMerge
                 "ENDSEC;\nEND-ISO-10303-21;", "internal-self-test.ifc"));
 
             // Reference rewrite must not touch comments/strings.
-            string unit = RewriteReferences("'literal #123',#2,/* #456 */#3", delegate(long id) { return id + 10; });
+            string rewritten = RewriteReferences("'literal #123',#2,/* #456 */#3", delegate(long id) { return id + 10; });
             // The quoted #123 and the commented #456 must stay unchanged, while the real
             // references shift by 10.
-            if (unit != "'literal #123',#12,/* #456 */#13") throw new Exception("Internal IFC STEP reference parser self-test failed.");
+            if (rewritten != "'literal #123',#12,/* #456 */#13") throw new Exception("Internal IFC STEP reference parser self-test failed.");
 
             IfcStepModel unitModel = ParseText(
                 "ISO-10303-21;\nHEADER;\nFILE_SCHEMA(('IFC4'));\nENDSEC;\nDATA;\n" +

@@ -424,14 +424,14 @@ namespace IFCMerge
         async Task HandleVirtualQaMessageAsync(string msg)
         {
             // Messages have the form VQA|TYPE|fields, percent-encoded. In STEP messages, any
-            // fields after the sixth are rejoined with "|", so the detail may itself contain the
+            // fields after the sixth are rejoined with "|", so the evidence may itself contain the
             // separator.
             string[] parts=msg.Split('|'); if(parts.Length<3) return;
             string type=parts[1];
             if(string.Equals(type,"STEP",StringComparison.Ordinal) && parts.Length>=6)
             {
-                string decoded0=Uri.UnescapeDataString(parts[2]??""), decoded1=Uri.UnescapeDataString(parts[3]??""), decoded2=Uri.UnescapeDataString(parts[4]??""), decoded3=Uri.UnescapeDataString(parts[5]??""), detailValue=parts.Length>=7?Uri.UnescapeDataString(string.Join("|",parts.Skip(6).ToArray())):"{}";
-                virtualQaRows.Add(new[]{DateTime.Now.ToString("O",CultureInfo.InvariantCulture),decoded0,decoded1,decoded2,decoded3,detailValue});
+                string stepStatus=Uri.UnescapeDataString(parts[2]??""), test=Uri.UnescapeDataString(parts[3]??""), confidence=Uri.UnescapeDataString(parts[4]??""), detail=Uri.UnescapeDataString(parts[5]??""), evidence=parts.Length>=7?Uri.UnescapeDataString(string.Join("|",parts.Skip(6).ToArray())):"{}";
+                virtualQaRows.Add(new[]{DateTime.Now.ToString("O",CultureInfo.InvariantCulture),stepStatus,test,confidence,detail,evidence});
             }
             else if(string.Equals(type,"SCREEN",StringComparison.Ordinal) && parts.Length>=3) await CaptureVirtualQaScreenshotAsync(Uri.UnescapeDataString(parts[2]??"screen"));
             else if(string.Equals(type,"DONE",StringComparison.Ordinal) && parts.Length>=7)
@@ -1168,12 +1168,12 @@ namespace IFCMerge
                 Label t=new Label{Text="Display Settings",Left=20,Top=18,Width=360,Font=new Font(Font.FontFamily,11f,FontStyle.Bold)};
                 Label l=new Label{Text="Navigation, display and review settings are stored locally on this PC.\r\n\r\nUse Display Settings for Zoom, Orbit, Pan, Sharpness, Exposure, Edges, Shadows and Opacity.",Left=20,Top=52,Width=390,Height=105};
                 Button disp=new Button{Text="Open Display Settings",Left=20,Top=175,Width=180,Height=32};
-                Button reset2=new Button{Text="Reset Display Settings",Left=210,Top=175,Width=180,Height=32};
+                Button reset=new Button{Text="Reset Display Settings",Left=210,Top=175,Width=180,Height=32};
                 Button close=new Button{Text="Close",Left=310,Top=222,Width=80,Height=28};
                 disp.Click+=async (a,b)=>{try{if(webView==null||webView.CoreWebView2==null)throw new InvalidOperationException("Viewer is not ready.");await webView.CoreWebView2.ExecuteScriptAsync("document.getElementById('displayBtn').click();");f.Close();}catch(Exception ex){MessageBox.Show(f,"Unable to open Display Settings.\r\n\r\n"+ex.Message,"IFC Merge",MessageBoxButtons.OK,MessageBoxIcon.Warning);}};
-                reset2.Click+=async (a,b)=>{if(MessageBox.Show(f,"Reset saved display settings to defaults?","IFC Merge",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes){try{if(webView==null||webView.CoreWebView2==null)throw new InvalidOperationException("Viewer is not ready.");await webView.CoreWebView2.ExecuteScriptAsync("localStorage.removeItem('IFCMerge.Display.v360_v358baseline');location.reload();");f.Close();}catch(Exception ex){MessageBox.Show(f,"Unable to reset Display Settings.\r\n\r\n"+ex.Message,"IFC Merge",MessageBoxButtons.OK,MessageBoxIcon.Warning);}}};
+                reset.Click+=async (a,b)=>{if(MessageBox.Show(f,"Reset saved display settings to defaults?","IFC Merge",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes){try{if(webView==null||webView.CoreWebView2==null)throw new InvalidOperationException("Viewer is not ready.");await webView.CoreWebView2.ExecuteScriptAsync("localStorage.removeItem('IFCMerge.Display.v360_v358baseline');location.reload();");f.Close();}catch(Exception ex){MessageBox.Show(f,"Unable to reset Display Settings.\r\n\r\n"+ex.Message,"IFC Merge",MessageBoxButtons.OK,MessageBoxIcon.Warning);}}};
                 close.Click+=(a,b)=>f.Close();
-                f.Controls.AddRange(new Control[]{t,l,disp,reset2,close});
+                f.Controls.AddRange(new Control[]{t,l,disp,reset,close});
                 f.ShowDialog(this);
             }
         }
