@@ -80,9 +80,7 @@ internal sealed class SetupForm : Form
     {
         try
         {
-            string exe = Application.ExecutablePath;
-            Icon icon = Icon.ExtractAssociatedIcon(exe);
-            return icon;
+            return Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         }
         catch
         {
@@ -399,7 +397,7 @@ internal sealed class SetupForm : Form
             // True whenever an install folder or a leftover ".previous" folder exists; rollback
             // then expects to move the backup back. With neither present, rollback only deletes
             // the new files.
-            bool stagedPreviousInstall = hadInstallDir || (!hadInstallDir && hadBackupDir);
+            bool stagedPreviousInstall = hadInstallDir || hadBackupDir;
 
             // This snapshot is taken before anything changes, so rollback can rewrite the exact
             // earlier uninstall values. It is null when no entry existed.

@@ -363,7 +363,6 @@ namespace IFCMerge
             StartPosition = FormStartPosition.CenterScreen;
             appDir = AppDomain.CurrentDomain.BaseDirectory;
             Text = "IFC Merge v3.65";
-            StartPosition = FormStartPosition.CenterScreen;
             MinimumSize = new Size(1120,720); Size = new Size(1280,820); BackColor=Color.FromArgb(243,246,250);
             Font=new Font("Segoe UI",9.5f);
             AllowDrop=true;
@@ -552,7 +551,7 @@ namespace IFCMerge
             };
             // The first layout is deferred until the handle exists, because SplitterDistance
             // throws against an unsized control.
-            split.HandleCreated+=(a,b)=>{try{BeginInvoke((MethodInvoker)(()=>applySplit()));}catch{}};
+            split.HandleCreated+=(a,b)=>{try{BeginInvoke(applySplit);}catch{}};
             split.SizeChanged+=(a,b)=>applySplit();
             split.MouseMove+=(sender,e)=>
             {
@@ -574,7 +573,7 @@ namespace IFCMerge
             // title.
             Action positionAddButton=()=>{try{int x=Math.Max(220,drop.ClientSize.Width-add.Width-12); add.Location=new Point(x,14); add.BringToFront();}catch{}};
             drop.Resize+=(s,e)=>positionAddButton();
-            drop.HandleCreated+=(s,e)=>{try{BeginInvoke((MethodInvoker)(()=>positionAddButton()));}catch{}};
+            drop.HandleCreated+=(s,e)=>{try{BeginInvoke(positionAddButton);}catch{}};
             list.View=View.Details; list.BorderStyle=BorderStyle.FixedSingle; list.CheckBoxes=true; list.FullRowSelect=true; list.HideSelection=false; list.AllowDrop=true; list.Location=new Point(12,78); list.Size=new Size(left.Width-24,292); list.Anchor=AnchorStyles.Top|AnchorStyles.Bottom|AnchorStyles.Left|AnchorStyles.Right;
             list.Columns.Add("Use",34); list.Columns.Add("\U0001F441",34); list.Columns.Add("IFC file",190); list.Columns.Add("Units",54); list.Columns.Add("Schema", 0); list.Columns.Add("Geo", 0); list.Columns.Add("Entities", 0); list.DragEnter+=OnDragEnter; list.DragDrop+=OnDragDrop;
             list.MouseClick+=async (sender,e)=>{
