@@ -811,7 +811,7 @@ internal sealed class SetupForm : Form
 
     private static void WriteInstallReceipt(string installDir)
     {
-        string content = "Product=IFC Merge\r\nVersion=3.65\r\nInstalled=" + DateTime.Now.ToString("O") + "\r\nTermsAccepted=True\r\n";
+        string content = "Product=" + ProductNameText + "\r\nVersion=" + VersionText + "\r\nInstalled=" + DateTime.Now.ToString("O") + "\r\nTermsAccepted=True\r\n";
         File.WriteAllText(Path.Combine(installDir, "install_receipt.txt"), content, System.Text.Encoding.UTF8);
     }
 
